@@ -221,10 +221,10 @@ public partial class MainWindow : Window
             SaveIdPlugDeclined(r == ReadCI.Core.IdPlugInstaller.Result.Declined);   // refuz ⇒ nu repetăm intruziv
             switch (r)
             {
-                case ReadCI.Core.IdPlugInstaller.Result.Success:
+                case ReadCI.Core.IdPlugInstaller.Result.Installed:
                     ShowMai("Mai_Installed", Tone.Ok);
                     break;
-                case ReadCI.Core.IdPlugInstaller.Result.SuccessRebootRecommended:
+                case ReadCI.Core.IdPlugInstaller.Result.RebootRequired:
                     ShowMai("Mai_Reboot", Tone.Warn);
                     break;
                 case ReadCI.Core.IdPlugInstaller.Result.Declined:

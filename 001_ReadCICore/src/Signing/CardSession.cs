@@ -159,6 +159,30 @@ public sealed class CardSession : IDisposable, IHashSigner
 
     public ECDsa CreateKey() => new CardEcdsa(this, SigningCertificate);
 
+    /// <summary>
+    /// Signs the digest on the card with CKM_ECDSA and the key found at <see cref="Login"/>; the
+    /// token returns the raw r‖s that ECDsa.SignHash hands back.
+    /// </summary>
+    public byte[] SignHash(byte[] hash)
+    {
+        if (_privateKey == null)
+        {
+            throw new CardException(ReadCI.Core.Localization.Loc.T("Core_NotLoggedIn"), true);
+        }
+
+        try
+        {
+            using var mechanism = Factories.MechanismFactory.Create(CKM.CKM_ECDSA);
+            return _session.Sign(mechanism, _privateKey, hash);
+        }
+        catch (Pkcs11Exception ex) when (ex.RV is CKR.CKR_DEVICE_REMOVED or CKR.CKR_TOKEN_NOT_PRESENT
+                                             or CKR.CKR_SESSION_CLOSED or CKR.CKR_SESSION_HANDLE_INVALID)
+        {
+            // The card is gone: every following document would fail the same way.
+            throw new CardException(ReadCI.Core.Localization.Loc.T("Core_CardRemoved"), true);
+        }
+    }
+
     /// <summary>Whether the certificate's issuer name contains "CEI".</summary>
     public static bool IsCeiIssued(X509Certificate2 cert) =>
         cert.GetNameInfo(X509NameType.SimpleName, true).Contains("CEI", StringComparison.OrdinalIgnoreCase);

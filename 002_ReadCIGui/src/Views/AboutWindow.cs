@@ -151,11 +151,11 @@ public partial class AboutWindow : Window
     /// <summary>Teks yang disalin dengan tombol Salin (versi aplikasi dan semua baris status).</summary>
     private string Diagnostics()
     {
-        // The diagnostics text always uses Indonesian, whatever the UI language is. The reader's
+        // The diagnostics text always uses English, whatever the UI language is. The reader's
         // name is replaced with found/not found, so the device name is never copied.
         return "ReadCI " + VersionInfo.Full + "\n"
             + string.Join("\n", _status.Select(s =>
-                Strings.Get(s.Name, Lang.ID) + ": "
-                + (s.Name == "About_Reader" ? (s.Healthy ? "found" : "not found") : Text(s.Value, s.IsKey, Lang.ID))));
+                Strings.Get(s.Name, Lang.En) + ": "
+                + (s.Name == "About_Reader" ? (s.Healthy ? "found" : "not found") : Text(s.Value, s.IsKey, Lang.En))));
     }
 }

@@ -7,6 +7,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia;
+using ReadCI.Core;
 using ReadCI.Core.Localization;
 using ReadCI.Core.Update;
 
