@@ -57,7 +57,10 @@ public static class PadesSigner
             PageIndex = placement?.PageIndex ?? 0,
             Rectangle = placement == null
                 ? new XRect(0, 0, 0, 0)
-                : new XRect(placement.X, placement.Y, placement.Width, placement.Height),
+                // The placement is measured from the top of the page (as SignView draws it); PDF
+                // user space starts at the bottom.
+                : new XRect(placement.X, doc.Pages[placement.PageIndex].Height.Point - placement.Y - placement.Height,
+                            placement.Width, placement.Height),
             AppearanceHandler = new Appearance(name, DateTime.Now),
         };
 
@@ -132,6 +135,8 @@ public static class PadesSigner
     {
         public void DrawAppearance(XGraphics gfx, XRect rect)
         {
+            // rect is the box's place on the page; the stamp's form has its own origin at its corner.
+            rect = new XRect(0, 0, rect.Width, rect.Height);
             // The fill is the same blue at alpha 0x14, about 8% opacity (20/255).
             var blue = XColor.FromArgb(0x19, 0x76, 0xD2);
             gfx.DrawRectangle(new XPen(blue, 1),
