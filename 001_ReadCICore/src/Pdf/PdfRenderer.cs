@@ -27,7 +27,7 @@ public static class PdfRenderer
         using var fs = File.OpenRead(path);
         using var ms = new MemoryStream();
         // page is zero-based here as well.
-        Conversion.SavePng(ms, fs, page: page, options: new RenderOptions(Dpi: 300, Width: widthPx));
+        Conversion.SavePng(ms, fs, page: page, options: new RenderOptions(Dpi: 300, Width: widthPx, WithAspectRatio: true));
         return ms.ToArray();
     }
 

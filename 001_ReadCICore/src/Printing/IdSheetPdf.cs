@@ -95,7 +95,7 @@ public static class IdSheetPdf
         using var dst = new MemoryStream();
         // When Width is set it fixes the output pixel width; only page 0 is rendered, matching the
         // one-page sheet.
-        PDFtoImage.Conversion.SavePng(dst, src, page: 0, options: new PDFtoImage.RenderOptions(Dpi: 300, Width: widthPx));
+        PDFtoImage.Conversion.SavePng(dst, src, page: 0, options: new PDFtoImage.RenderOptions(Dpi: 300, Width: widthPx, WithAspectRatio: true));
         return dst.ToArray();
     }
 }
