@@ -29,7 +29,8 @@ public static class TestEnv
     [ModuleInitializer]
     internal static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        // GetFolderPath gives "" for a folder that does not exist yet.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, "config")).FullName);
         Environment.SetEnvironmentVariable("READCI_LOG_DIR", Path.Combine(Home, "logs"));
         Environment.SetEnvironmentVariable("READCI_CARD", SampleCard);
         NativeCardReader.ToolsDirectory = Path.Combine(Root, "stubs", "card");
