@@ -53,21 +53,17 @@ public sealed class NativeCardReader(string npaTool, string openscTool)
             var readers = ParseReaders(output);
             if (readers.Count == 0)
                 return new(DeviceState.NoDevice, CeiState.NoCei, false);
-            var withCard = readers.Where(r => r.Atr != null).ToList();
-            if (withCard.Count == 0)
+            var card = readers.FirstOrDefault(r => r.Atr != null);
+            if (card == null)
                 return new(DeviceState.NoCard, CeiState.NoCei, false);
-            foreach (var r in withCard.Where(r => !r.Exclusive))
-            {
-                var (_, reply, _) = Run(openscTool, StatusTimeoutSeconds,
-                    "--reader", r.Number.ToString(), "--send-apdu", SelectEmrtd);
-                if (reply.Contains("SW1=0x90, SW2=0x00", StringComparison.OrdinalIgnoreCase))
-                    return new(DeviceState.CardPresent, CeiState.Detected, IsContactless(r.Atr!));
-            }
-            // A card that another program holds cannot be asked; it is taken for the CEI.
-            var held = withCard.FirstOrDefault(r => r.Exclusive);
-            return held != null
-                ? new(DeviceState.CardPresent, CeiState.Blocked, IsContactless(held.Atr!))
-                : new(DeviceState.CardPresent, CeiState.NoCei, IsContactless(withCard[0].Atr!));
+            var contactless = IsContactless(card.Atr!);
+            if (card.Exclusive)
+                return new(DeviceState.CardPresent, CeiState.Blocked, contactless);
+            var (_, reply, _) = Run(openscTool, StatusTimeoutSeconds,
+                "--reader", card.Number.ToString(), "--send-apdu", SelectEmrtd);
+            return new(DeviceState.CardPresent,
+                reply.Contains("SW1=0x90, SW2=0x00", StringComparison.OrdinalIgnoreCase) ? CeiState.Detected : CeiState.NoCei,
+                contactless);
         }
         catch (TimeoutException)
         {

@@ -22,6 +22,10 @@ public class StartTests
         foreach (var key in new[] { "PrimaryHueMidBrush", "PrimaryHueDarkBrush", "IdCardIcon" })
             Assert.True(window.TryFindResource(key, out var value) && value != null, key);
         Assert.Matches(@"^v1\.0\.0 · build \d{8}\.\d{4}$", Find<TextBlock>(window, "VersionText").Text);
+        // The theme gives the controls their templates, the Card included.
+        Assert.NotNull(Find<Button>(window, "BtnPublic").Template);
+        Assert.NotNull(Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window)
+            .OfType<Material.Styles.Controls.Card>().First().Template);
         window.Close();
     }
 
