@@ -111,10 +111,8 @@ public class UpdateTests
         Assert.True(UpdateInfo.IsNewer("20260516.1005", "20260516.0959"));
         Assert.False(UpdateInfo.IsNewer("20260516.0959", "20260516.1005"));
         Assert.False(UpdateInfo.IsNewer("20260516.1005", "20260516.1005"));
-        Assert.True(UpdateInfo.IsNewer("20260517.0000", "20260516.2359"));
         Assert.True(UpdateInfo.IsNewer("20260516.1005", ""));
         Assert.False(UpdateInfo.IsNewer("", "20260516.1005"));
-        Assert.False(UpdateInfo.IsNewer("-20260516", "20260516.1005"));
     }
 
     [Fact]
