@@ -9,7 +9,7 @@
 set -euo pipefail
 
 packages=(xvfb xauth softhsm2 gnutls-bin openssl cups cups-client printer-driver-cups-pdf
-          python3 libfontconfig1 libice6 libsm6 poppler-utils)
+          python3 fonts-dejavu-core libfontconfig1 libice6 libsm6 poppler-utils)
 missing=()
 for p in "${packages[@]}"; do
   dpkg -s "$p" >/dev/null 2>&1 || missing+=("$p")

@@ -40,6 +40,7 @@ public static class TestEnv
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<ReadCI.Gui.App>()
             .UseSkia()
+            .WithInterFont()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
             .With<IStorageProviderFactory>(new Picker());
 
