@@ -98,8 +98,8 @@ public class StartTests
     [Fact]
     public void RedactArgsMasksPinAndCan()
     {
-        var args = new[] { "--reader", "0", "--can=123456", "--pin", "1234", "--so-pin", "--x", "--read-dg1" };
-        Assert.Equal(new[] { "--reader", "0", "--can=******", "--pin", "******", "--so-pin", "******", "--read-dg1" },
+        var args = new[] { "--reader", "0", "--can=123456", "--pin", "1234", "--so-pin", "--x", "--read-dg1", "--pin=1234", "--so-pin=87654321" };
+        Assert.Equal(new[] { "--reader", "0", "--can=******", "--pin", "******", "--so-pin", "******", "--read-dg1", "--pin=******", "--so-pin=******" },
             AppLog.RedactArgs(args));
     }
 

@@ -127,9 +127,10 @@ public static class AppLog
         string? prev = null;
         foreach (var a in args)
         {
-            // Only --can has its "=value" form masked here.
-            if (a.StartsWith("--can=", StringComparison.Ordinal))
-                yield return "--can=******";
+            // The "--flag=value" form is masked too, keeping the flag.
+            var joined = sensitiveFlags.FirstOrDefault(f => a.StartsWith(f + "=", StringComparison.Ordinal));
+            if (joined != null)
+                yield return joined + "=******";
             else if (prev != null && sensitiveFlags.Contains(prev, StringComparer.Ordinal))
                 yield return "******";
             else
