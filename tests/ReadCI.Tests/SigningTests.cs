@@ -161,6 +161,28 @@ public class SigningTests
     }
 
     [AvaloniaFact]
+    public async Task SignTabPlacesTheBoxOnAPageSmallerThanTheBox()
+    {
+        var label = Path.Combine(TempDir(), "eticheta.pdf");
+        using (var doc = new PdfDocument())
+        {
+            var page = doc.AddPage();
+            (page.Width, page.Height) = (PdfSharp.Drawing.XUnit.FromPoint(120), PdfSharp.Drawing.XUnit.FromPoint(50));
+            doc.Save(label);
+        }
+        var (window, view) = await SignTab(label);
+        var overlay = Find<Canvas>(view, "Overlay");
+        await Until(() => overlay.Bounds.Width > 0);
+        var at = overlay.TranslatePoint(new Point(overlay.Width / 2, overlay.Height / 2), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        var box = Find<Border>(view, "Box");
+        Assert.True(box.IsVisible);
+        Assert.Equal((0d, 0d), (Canvas.GetLeft(box), Canvas.GetTop(box)));
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task SignTabRefusalsEachGiveTheirMessage()
     {
         var dir = TempDir();

@@ -112,6 +112,7 @@ public partial class SignView : UserControl
 
         if (_currentPdf == null)
         {
+            (Preview.Source as Bitmap)?.Dispose();
             Preview.Source = null;
             PageLabel.Text = Loc.T("Sign_NoPreview");
             Box.IsVisible = false;
@@ -128,6 +129,7 @@ public partial class SignView : UserControl
         catch (Exception ex)
         {
             _log.Error(ex, "Sign preview failed");
+            (Preview.Source as Bitmap)?.Dispose();
             Preview.Source = null;
             PageLabel.Text = Loc.T("Sign_CannotShow", ex.Message);
         }
@@ -142,7 +144,9 @@ public partial class SignView : UserControl
         // overlay and box scaling follow the real image size.
         using var ms = new MemoryStream(PdfRenderer.RenderPng(_currentPdf, _page, target));
         var bmp = new Bitmap(ms);
+        var previous = Preview.Source as Bitmap;
         Preview.Source = bmp;
+        previous?.Dispose();
         _imgW = bmp.PixelSize.Width;
         _imgH = bmp.PixelSize.Height;
         // The overlay is sized to the bitmap so click positions map one-to-one onto image pixels.
@@ -159,10 +163,10 @@ public partial class SignView : UserControl
         var (px, py) = PdfRenderer.PixelToPoint(p.X, p.Y, _imgW, _imgH, _pageW, _pageH);
 
         const double w = 180, h = 60; // signature box around the click
-        // Centres the box on the click and keeps it inside the page, in PDF points. Clamp needs
-        // min <= max, so a page narrower than 180 or lower than 60 points makes the call throw.
-        px = Math.Clamp(px - w / 2, 0, _pageW - w);
-        py = Math.Clamp(py - h / 2, 0, _pageH - h);
+        // Centres the box on the click and keeps it inside the page, in PDF points; on a page
+        // narrower than 180 or lower than 60 points it starts at the page's edge.
+        px = Math.Clamp(px - w / 2, 0, Math.Max(0, _pageW - w));
+        py = Math.Clamp(py - h / 2, 0, Math.Max(0, _pageH - h));
 
         var placement = new SignaturePlacement(_page, px, py, w, h);
         if (SamePlacement.IsChecked == true)
