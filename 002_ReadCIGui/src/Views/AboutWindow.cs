@@ -53,9 +53,11 @@ public partial class AboutWindow : Window
 
         BtnCheckUpdate.Click += async (_, _) => await OnCheckUpdateClickedAsync();
 
-        // Every language change rebuilds the rows from the stored tuples. Before loading finishes,
-        // the list is empty and nothing is shown.
-        Loc.Instance.PropertyChanged += (_, _) => Render();
+        // Every language change rebuilds the rows from the stored tuples, until the window closes.
+        // Before loading finishes, the list is empty and nothing is shown.
+        System.ComponentModel.PropertyChangedEventHandler localeChanged = (_, _) => Render();
+        Loc.Instance.PropertyChanged += localeChanged;
+        Closed += (_, _) => Loc.Instance.PropertyChanged -= localeChanged;
         _ = LoadStatusAsync();
     }
 
@@ -127,7 +129,7 @@ public partial class AboutWindow : Window
     private async Task CheckForUpdateAsync()
     {
         UpdateStatus.Text = Loc.T("About_Checking");
-        HttpClient http = new();
+        using HttpClient http = new();
         // A check that takes longer than 20 seconds is aborted by the timeout.
         http.Timeout = TimeSpan.FromSeconds(20);
         UpdateInfo? update = await new Updater(

@@ -33,8 +33,10 @@ public partial class WhatsNewWindow : Window
     BtnLater.Click += (_, _) => Close(false);
     BtnInstall.Click += (_, _) => Close(true);
     // Any Loc property change rebuilds the dialog, so dates and bullets follow the newly chosen
-    // language.
-    Loc.Instance.PropertyChanged += (_, _) => Render();
+    // language; the handler goes when the dialog closes.
+    System.ComponentModel.PropertyChangedEventHandler localeChanged = (_, _) => Render();
+    Loc.Instance.PropertyChanged += localeChanged;
+    Closed += (_, _) => Loc.Instance.PropertyChanged -= localeChanged;
     Render();
   }
 
