@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using ReadCI.Core.Update;
-using SysX509 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 
 namespace ReadCI.Core;
 
@@ -101,7 +100,7 @@ public static class IdPlugInstaller
             return false;
         try
         {
-            using var cert = new SysX509(SysX509.CreateFromSignedFile(path));
+            using var cert = new X509Certificate2(X509Certificate2.CreateFromSignedFile(path));
             return IsPublisherName(cert.GetNameInfo(X509NameType.SimpleName, false));
         }
         catch (Exception) { return false; }

@@ -14,9 +14,6 @@ using ReadCI.Core.Signing;
 using ReadCI.Core.Update;
 
 namespace ReadCI.Gui;
-using PathIO = System.IO.Path;
-using FileIO = System.IO.File;
-using DirIO  = System.IO.Directory;
 
 public partial class MainWindow : Window
 {
@@ -190,7 +187,7 @@ public partial class MainWindow : Window
         _maiBusy = true;
         // A fresh GUID folder per attempt keeps leftovers from a failed or interrupted run from
         // clashing with this one; finally deletes it whatever the result.
-        string tmp = PathIO.Combine(PathIO.GetTempPath(), "readci-idplug-" + System.Guid.NewGuid().ToString("N"));
+        string tmp = Path.Combine(Path.GetTempPath(), "readci-idplug-" + System.Guid.NewGuid().ToString("N"));
         try
         {
             ShowMai("Mai_Downloading", Tone.Progress);
@@ -199,8 +196,8 @@ public partial class MainWindow : Window
             // matching its Maximum of 1.
             var prog = new System.Progress<double>(v => { MaiProgress.IsIndeterminate = false; MaiProgress.Value = v; });
 
-            DirIO.CreateDirectory(tmp);
-            string msi = PathIO.Combine(tmp, "idplug-classic.msi");
+            Directory.CreateDirectory(tmp);
+            string msi = Path.Combine(tmp, "idplug-classic.msi");
             using (var http = new System.Net.Http.HttpClient { Timeout = System.TimeSpan.FromMinutes(30) })
                 await ReadCI.Core.IdPlugInstaller.DownloadAsync(http, msi, prog);
             // The package is run only if its signature names the expected publisher; otherwise
@@ -243,7 +240,7 @@ public partial class MainWindow : Window
         finally
         {
             _maiBusy = false;
-            try { DirIO.Delete(tmp, true); } catch { /* resturile fișierelor temp */ }
+            try { Directory.Delete(tmp, true); } catch { /* resturile fișierelor temp */ }
         }
     }
 
@@ -672,12 +669,12 @@ public partial class MainWindow : Window
         if (exe is null) return;
 
         // In modul dezvoltator exe-ul nu e ReadCI (ex: 'dotnet') sau ReadCI.Gui.dll sta langa exe — nu aplicam update-ul.
-        string selfName = PathIO.GetFileNameWithoutExtension(exe);
-        string? exeDir = PathIO.GetDirectoryName(exe);
+        string selfName = Path.GetFileNameWithoutExtension(exe);
+        string? exeDir = Path.GetDirectoryName(exe);
         // Updating is refused when the running executable is not named ReadCI or ReadCI.Gui, or
         // when ReadCI.Gui.dll sits beside it; replacing the files in either of these layouts would
         // not replace this app.
-        if ((selfName != "ReadCI" && selfName != "ReadCI.Gui") || FileIO.Exists(PathIO.Combine(exeDir!, "ReadCI.Gui.dll")))
+        if ((selfName != "ReadCI" && selfName != "ReadCI.Gui") || File.Exists(Path.Combine(exeDir!, "ReadCI.Gui.dll")))
         {
             _data.Note(Loc.T("Main_UpdateDevBuild"));
             RefreshLog();
@@ -701,12 +698,12 @@ public partial class MainWindow : Window
             // _update is only non-null here when the call came from the button, the toast, the
             // about window or the what's-new dialog, all of which run after an update was
             // recorded.
-            string script = await Updater.InstallAsync(_update!, exe,
+            string installed = await Updater.InstallAsync(_update!, exe,
                 Updater.CurrentRid, progress);
-            var psi = new System.Diagnostics.ProcessStartInfo(script) { UseShellExecute = false };
+            var psi = new System.Diagnostics.ProcessStartInfo(installed) { UseShellExecute = false };
             System.Diagnostics.Process.Start(psi);
-            // The script is started before the window closes; Shutdown then ends the process so
-            // the script can replace the executable.
+            // The installed executable is started before the window closes; Shutdown then ends
+            // this process, whose file the new one has already replaced.
             Close();
             if (Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime lt)
                 lt.Shutdown(0);         // force-exit (nu rămâne în idle)
