@@ -86,7 +86,7 @@ public static class IdPlugInstaller
         // 3010: a reboot is needed. 1641: the MSI already started the reboot.
         0 => Result.Installed,
         3010 or 1641 => Result.RebootRequired,
-        1223 or 1602 => Result.Declined,
+        ErrorCancelled or 1602 => Result.Declined,
         _ => Result.Failed
     };
 

@@ -25,7 +25,7 @@ public sealed class NativeCardReader(string npaTool, string openscTool)
     /// <summary>PACE plus two data groups can take a while on a contactless reader.</summary>
     const int ReadTimeoutSeconds = 30;
 
-    const int ReadAttempts = 3;
+    public const int ReadAttempts = 3;
 
     static readonly ILogger Log = Serilog.Log.ForContext<NativeCardReader>();
 

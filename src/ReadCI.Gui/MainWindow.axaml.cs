@@ -204,7 +204,7 @@ public partial class MainWindow : Window
             // nothing is executed and the user may retry.
             if (!await Task.Run(() => ReadCI.Core.IdPlugInstaller.IsSignedByPublisher(msi)))
             {
-                _log.Warning("IDPlug MSI is not signed by {Publisher}; not run", "IDEMIA");
+                _log.Warning("IDPlug MSI is not signed by {Publisher}; not run", ReadCI.Core.IdPlugInstaller.Publisher);
                 ShowMai("Mai_BadSignature", Tone.Error, install: true);
                 return;
             }
@@ -429,8 +429,8 @@ public partial class MainWindow : Window
                 Dispatcher.UIThread.Post(() =>
                 {
                     // The first attempt keeps the plain reading text; later ones show the attempt
-                    // count out of 3.
-                    if (attempt > 1) OpText.Text = Loc.T("Main_ReadingAttempt", attempt, 3);
+                    // count out of ReadAttempts.
+                    if (attempt > 1) OpText.Text = Loc.T("Main_ReadingAttempt", attempt, NativeCardReader.ReadAttempts);
                 })));
 
             // afiseaza datele disponibile

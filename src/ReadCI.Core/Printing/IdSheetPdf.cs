@@ -17,11 +17,11 @@ public static class IdSheetPdf
         page.Size = PdfSharp.PageSize.A4;
         page.Orientation = PdfSharp.PageOrientation.Portrait;
         using var g = XGraphics.FromPdfPage(page);
-        var title = new XFont("ReadCI Sans", 20, XFontStyleEx.Bold);
-        var labelFont = new XFont("ReadCI Sans", 8, XFontStyleEx.Regular);
-        var valueFont = new XFont("ReadCI Sans", 13, XFontStyleEx.Bold);
-        var mono = new XFont("ReadCI Sans", 8, XFontStyleEx.Regular);
-        var small = new XFont("ReadCI Sans", 10, XFontStyleEx.Regular);
+        var title = new XFont(Signing.PdfFonts.Family, 20, XFontStyleEx.Bold);
+        var labelFont = new XFont(Signing.PdfFonts.Family, 8, XFontStyleEx.Regular);
+        var valueFont = new XFont(Signing.PdfFonts.Family, 13, XFontStyleEx.Bold);
+        var mono = new XFont(Signing.PdfFonts.Family, 8, XFontStyleEx.Regular);
+        var small = new XFont(Signing.PdfFonts.Family, 10, XFontStyleEx.Regular);
         // Page width is 595 points (A4 portrait); the band spans the full width and 70 points
         // down.
         g.DrawRectangle(new XSolidBrush(XColor.FromArgb(0x0D, 0x47, 0xA1)), 0, 0, 595, 70);

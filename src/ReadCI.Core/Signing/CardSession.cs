@@ -215,9 +215,9 @@ public sealed class CardSession : IDisposable, IHashSigner
 
                     break;
                 }
-                // 0xE1 (CKR_TOKEN_NOT_RECOGNIZED): the slot is skipped. Other errors get one more try
+                // CKR_TOKEN_NOT_RECOGNIZED: the slot is skipped. Other errors get one more try
                 // after a half-second pause.
-                catch (Pkcs11Exception ex) when ((uint)ex.RV == 0x000000E1)
+                catch (Pkcs11Exception ex) when (ex.RV == CKR.CKR_TOKEN_NOT_RECOGNIZED)
                 {
                     Log.ForContext<CardSession>().Debug("Slot {Slot}: token not recognized, skipped", slot.SlotId);
                     break;

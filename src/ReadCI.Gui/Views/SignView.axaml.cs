@@ -162,7 +162,7 @@ public partial class SignView : UserControl
         var p = e.GetPosition(Overlay);
         var (px, py) = PdfRenderer.PixelToPoint(p.X, p.Y, _imgW, _imgH, _pageW, _pageH);
 
-        const double w = 180, h = 60; // signature box around the click
+        const double w = PadesSigner.DefaultWidth, h = PadesSigner.DefaultHeight; // signature box around the click
         // Centres the box on the click and keeps it inside the page, in PDF points; on a page
         // narrower than 180 or lower than 60 points it starts at the page's edge.
         px = Math.Clamp(px - w / 2, 0, Math.Max(0, _pageW - w));
