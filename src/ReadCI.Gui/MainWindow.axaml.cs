@@ -74,8 +74,7 @@ public partial class MainWindow : Window
         BtnPrintSheet.Click += OnPrintSheet;
         BtnAbout.Click += (_, _) =>
         {
-            var aboutWindow = new Views.AboutWindow(OnUpdateFoundFromAbout);
-            aboutWindow.ShowDialog(this);
+            new Views.AboutWindow(OnUpdateFoundFromAbout).ShowDialog(this);
         };
 
         // comutator de limba din header
@@ -326,7 +325,6 @@ public partial class MainWindow : Window
         ValPrenume.Text = "";
         Photo.Source = null;
         BtnSavePhoto.IsEnabled = BtnPrintSheet.IsEnabled = false;
-        BtnPrintSheet.IsEnabled = false;
         _certsKey = null;
         ValCerts.Text = "—";
         CanBox.Text = "";

@@ -78,8 +78,7 @@ public sealed class CardSession : IDisposable, IHashSigner
                 try
                 {
                     session = slot.OpenSession(SessionType.ReadOnly);
-                    var s = session;
-                    var certObjects = s.FindAllObjects(new List<IObjectAttribute>
+                    var certObjects = session.FindAllObjects(new List<IObjectAttribute>
                     {
                         Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
                     });
@@ -88,7 +87,7 @@ public sealed class CardSession : IDisposable, IHashSigner
                     var cas = new List<X509Certificate2>();
                     foreach (var cert in certObjects)
                     {
-                        var attrs = s.GetAttributeValue(cert, new List<CKA> { CKA.CKA_LABEL, CKA.CKA_VALUE, CKA.CKA_ID });
+                        var attrs = session.GetAttributeValue(cert, new List<CKA> { CKA.CKA_LABEL, CKA.CKA_VALUE, CKA.CKA_ID });
                         var x = X509CertificateLoader.LoadCertificate(attrs[1].GetValueAsByteArray());
                         // Only the exact label marks the signing certificate; if several objects
                         // carry it, the last one read wins.

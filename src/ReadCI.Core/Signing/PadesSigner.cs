@@ -73,7 +73,7 @@ public static class PadesSigner
 
         // Scrieri paralele nu mai pot pierde un fișier semnat: fiecare
         // proces construiește integral PDF-ul în temp propriu înainte de înlocuire.
-        var temporaryPath = outPath + "." + Environment.ProcessId.ToString() + ".tmp";
+        var temporaryPath = outPath + "." + Environment.ProcessId + ".tmp";
         try
         {
             // For "act-semnat.pdf" and process 4242 this writes "act-semnat.pdf.4242.tmp". The

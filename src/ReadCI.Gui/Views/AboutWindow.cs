@@ -141,7 +141,7 @@ public partial class AboutWindow : Window
         if (update is not null)
         {
             _pendingUpdate = update;
-            ((ContentControl)BtnCheckUpdate).Content = Loc.T("Update_InstallNow");
+            BtnCheckUpdate.Content = Loc.T("Update_InstallNow");
             UpdateStatus.Text = Loc.T("About_UpdateAvailable", update.Build);
         }
         else

@@ -102,7 +102,6 @@ public partial class VerifyView : UserControl
 
     static Control Card(SignatureReport r)
     {
-        string color;
         // The card's colour and wording follow the same order of checks: invalid first, then a
         // signature that leaves part of the file uncovered, and only then whether the chain is
         // trusted.
@@ -113,7 +112,7 @@ public partial class VerifyView : UserControl
             : Loc.T("Verify_Invalid");
         // This must stay in step with word above; each outcome has one colour, used for both the
         // heading and the left stripe.
-        color = r.IsValid ? (r.CoversWholeFile ? (r.ChainTrusted ? "#22C55E" : "#3B82F6") : "#F59E0B") : "#EF4444";
+        var color = r.IsValid ? (r.CoversWholeFile ? (r.ChainTrusted ? "#22C55E" : "#3B82F6") : "#F59E0B") : "#EF4444";
 
         var panel = new StackPanel { Spacing = 2, Margin = new Avalonia.Thickness(0, 6) };
         panel.Children.Add(new TextBlock
