@@ -18,8 +18,8 @@ namespace ReadCI.Gui;
 public partial class MainWindow : Window
 {
     private static readonly Updater Updater = new(
-        new System.Net.Http.HttpClient { Timeout = System.TimeSpan.FromSeconds(20) },
-        new System.Uri(AppSettings.Load().UpdateUrl),
+        new HttpClient { Timeout = TimeSpan.FromSeconds(20) },
+        new Uri(AppSettings.Load().UpdateUrl),
         null);
 
     private static readonly Serilog.ILogger _log = Serilog.Log.ForContext<MainWindow>();
@@ -28,19 +28,19 @@ public partial class MainWindow : Window
     private readonly NativeCardReader _reader = new("npa-tool", "opensc-tool");
 
     private UpdateInfo? _update;
-    private System.Collections.Generic.List<ChangelogEntry> _notes = new();
-    private readonly DispatcherTimer _updateTimer = new() { Interval = System.TimeSpan.FromHours(1) };
+    private List<ChangelogEntry> _notes = new();
+    private readonly DispatcherTimer _updateTimer = new() { Interval = TimeSpan.FromHours(1) };
 
     // detectie card la intrare / iesire pentru banner status
     private string? _lastCheckedBuild;   // build pe care l-am checkat ultima data
-    private readonly DispatcherTimer _statusPoll = new() { Interval = System.TimeSpan.FromSeconds(2) };
+    private readonly DispatcherTimer _statusPoll = new() { Interval = TimeSpan.FromSeconds(2) };
     private NativeCardReader.CardStatus? _lastStatus;
     private string? _infoKey;   // cheia banner-ului tinut sa se reafiseze la schimb de limba
 
     /// <summary>Exclusivitate pentru tranzactiile pe card (un singur pcscd; doua conexiuni race-uiesc).</summary>
-    private readonly System.Threading.SemaphoreSlim _cardLock = new(1, 1);
+    private readonly SemaphoreSlim _cardLock = new(1, 1);
     private string? _maiKey;
-    private object[] _maiArgs = System.Array.Empty<object>();
+    private object[] _maiArgs = Array.Empty<object>();
     private bool _maiBusy;
 
     private string? _statusKey;
@@ -65,11 +65,11 @@ public partial class MainWindow : Window
             // A tunnelling handler sees Enter before the text box does; it respects the disabled
             // button, so Enter cannot start a second read while one is running.
             if (e.Key == Avalonia.Input.Key.Enter) { e.Handled = true; if (BtnPublic.IsEnabled) OnReadPublic(BtnPublic, e); }
-        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        }, RoutingStrategies.Tunnel);
         PinBox.AddHandler(Avalonia.Input.InputElement.KeyDownEvent, (_, e) =>
         {
             if (e.Key == Avalonia.Input.Key.Enter) { e.Handled = true; if (BtnPin.IsEnabled) OnReadPin(BtnPin, e); }
-        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        }, RoutingStrategies.Tunnel);
         BtnSavePhoto.Click += OnSavePhoto;
         BtnPrintSheet.Click += OnPrintSheet;
         BtnAbout.Click += (_, _) =>
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
     private void ShowInfoKey(string key) { ShowInfo(Loc.T(key)); _infoKey = key; }
 
     /// <summary>Stare initiala + pornirea polling-ului de card.</summary>
-    private async System.Threading.Tasks.Task StartAsync()
+    private async Task StartAsync()
     {
         await RefreshStatusAsync();
         // Polling starts only after the first status is shown, and the plugin check comes after
@@ -164,18 +164,18 @@ public partial class MainWindow : Window
 
     /// <summary>Dacă pluginul Mai lipsește, îl descarcă, îi verifică semnătura și îl instalează.
     /// Dacă utilizatorul a refuzat anterior instalarea, la start arată doar banner-ul cu butonul Instalează.</summary>
-    private async System.Threading.Tasks.Task EnsureIdPlugAsync(bool userRequested = false)
+    private async Task EnsureIdPlugAsync(bool userRequested = false)
     {
         // Stops a second download when Install is clicked while startup is still installing, since
         // the banner button stays visible in the warning states.
         if (_maiBusy) return;
 
-        if (ReadCI.Core.IdPlugInstaller.IsInstalled)
+        if (IdPlugInstaller.IsInstalled)
         {
             if (userRequested) ShowMai(null);   // pluginul e instalat — nimic de afișat
             return;
         }
-        if (!ReadCI.Core.IdPlugInstaller.CanInstall)                  // non-Windows
+        if (!IdPlugInstaller.CanInstall)                  // non-Windows
         { ShowMai("Mai_MissingLinux", Tone.Warn); return; }
 
         // After an earlier refusal, startup only shows the banner with an install button; clicking
@@ -186,44 +186,44 @@ public partial class MainWindow : Window
         _maiBusy = true;
         // A fresh GUID folder per attempt keeps leftovers from a failed or interrupted run from
         // clashing with this one; finally deletes it whatever the result.
-        string tmp = Path.Combine(Path.GetTempPath(), "readci-idplug-" + System.Guid.NewGuid().ToString("N"));
+        string tmp = Path.Combine(Path.GetTempPath(), "readci-idplug-" + Guid.NewGuid().ToString("N"));
         try
         {
             ShowMai("Mai_Downloading", Tone.Progress);
             MaiProgress.IsIndeterminate = true;
             // The first report switches the bar from indeterminate to a value between 0 and 1,
             // matching its Maximum of 1.
-            var prog = new System.Progress<double>(v => { MaiProgress.IsIndeterminate = false; MaiProgress.Value = v; });
+            var prog = new Progress<double>(v => { MaiProgress.IsIndeterminate = false; MaiProgress.Value = v; });
 
             Directory.CreateDirectory(tmp);
             string msi = Path.Combine(tmp, "idplug-classic.msi");
-            using (var http = new System.Net.Http.HttpClient { Timeout = System.TimeSpan.FromMinutes(30) })
-                await ReadCI.Core.IdPlugInstaller.DownloadAsync(http, msi, prog);
+            using (var http = new HttpClient { Timeout = TimeSpan.FromMinutes(30) })
+                await IdPlugInstaller.DownloadAsync(http, msi, prog);
             // The package is run only if its signature names the expected publisher; otherwise
             // nothing is executed and the user may retry.
-            if (!await Task.Run(() => ReadCI.Core.IdPlugInstaller.IsSignedByPublisher(msi)))
+            if (!await Task.Run(() => IdPlugInstaller.IsSignedByPublisher(msi)))
             {
-                _log.Warning("IDPlug MSI is not signed by {Publisher}; not run", ReadCI.Core.IdPlugInstaller.Publisher);
+                _log.Warning("IDPlug MSI is not signed by {Publisher}; not run", IdPlugInstaller.Publisher);
                 ShowMai("Mai_BadSignature", Tone.Error, install: true);
                 return;
             }
 
             ShowMai("Mai_Installing", Tone.Progress);
             MaiProgress.IsIndeterminate = true;
-            var (r, code) = await ReadCI.Core.IdPlugInstaller.InstallAsync(msi);
+            var (r, code) = await IdPlugInstaller.InstallAsync(msi);
             _log.Information("IDPlug install: {Result} (msiexec {Code})", r, code);
             // The refusal is saved only when it changes; a successful or failed install clears it,
             // so the next start installs again without asking.
-            SaveIdPlugDeclined(r == ReadCI.Core.IdPlugInstaller.Result.Declined);   // refuz ⇒ nu repetăm intruziv
+            SaveIdPlugDeclined(r == IdPlugInstaller.Result.Declined);   // refuz ⇒ nu repetăm intruziv
             switch (r)
             {
-                case ReadCI.Core.IdPlugInstaller.Result.Installed:
+                case IdPlugInstaller.Result.Installed:
                     ShowMai("Mai_Installed", Tone.Ok);
                     break;
-                case ReadCI.Core.IdPlugInstaller.Result.RebootRequired:
+                case IdPlugInstaller.Result.RebootRequired:
                     ShowMai("Mai_Reboot", Tone.Warn);
                     break;
-                case ReadCI.Core.IdPlugInstaller.Result.Declined:
+                case IdPlugInstaller.Result.Declined:
                     ShowMai("Mai_Declined", Tone.Warn, install: true);
                     break;
                 default:
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
                     break;
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _log.Warning(ex, "IDPlug install failed");
             ShowMai("Mai_Failed", Tone.Error, install: true, ex.Message);
@@ -254,7 +254,7 @@ public partial class MainWindow : Window
 
     // ---- status card ----
 
-    private async System.Threading.Tasks.Task RefreshStatusAsync()
+    private async Task RefreshStatusAsync()
     {
         // nu suprapune tranzacțiile cu o citire în curs; sărim peste această tură de sondare.
         if (!await _cardLock.WaitAsync(0)) return;
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
             _lastStatus = status;
             ApplyStatus(status, prev);
         }
-        catch (System.Exception ex) { _log.Debug(ex, "Status check failed"); }
+        catch (Exception ex) { _log.Debug(ex, "Status check failed"); }
         finally { _cardLock.Release(); }
     }
 
@@ -409,7 +409,7 @@ public partial class MainWindow : Window
 
     // ---- citire ----
 
-    private async void OnReadPublic(object? sender, System.EventArgs e)
+    private async void OnReadPublic(object? sender, EventArgs e)
     {
         string can = CanBox.Text?.Trim() ?? string.Empty;
         BtnPublic.IsEnabled = false;
@@ -458,7 +458,7 @@ public partial class MainWindow : Window
                     Photo.Source = new Bitmap(ms);
                     BtnSavePhoto.IsEnabled = true;
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     _log.Error(ex, "OnReadPublic photo display failed");
                     _data.Note(Loc.T("Main_PhotoShowFailed", _data.PhotoFormat ?? "?", ex.Message));
@@ -467,7 +467,7 @@ public partial class MainWindow : Window
 
             RefreshLog();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _log.Error(ex, "OnReadPublic failed");
             SetOp("Main_ReadError", Color.Parse("#EF4444"));
@@ -487,7 +487,7 @@ public partial class MainWindow : Window
         if (failed) await RefreshStatusAsync();   // sondarea sărea cât timp holdul era luat — reflectă cardul acum
     }
 
-    private async void OnReadPin(object? sender, System.EventArgs e)
+    private async void OnReadPin(object? sender, EventArgs e)
     {
         string? pin = PinBox.Text;
         // An empty box is passed as null, so certificates are read without a PIN check.
@@ -536,7 +536,7 @@ public partial class MainWindow : Window
                           Color.Parse("#22C55E"));
             RefreshLog();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _log.Error(ex, "OnReadPin failed");
             _data.Note(Loc.T("Main_CertsError", ex.Message));
@@ -553,7 +553,7 @@ public partial class MainWindow : Window
 
     // ---- foaie de date si salvare poza ----
 
-    private async void OnPrintSheet(object? sender, System.EventArgs e)
+    private async void OnPrintSheet(object? sender, EventArgs e)
     {
         try
         {
@@ -563,10 +563,10 @@ public partial class MainWindow : Window
             // The sheet gets the displayed bitmap re-encoded as PNG, not the raw bytes from the
             // card, so it does not depend on the card's image format.
             if (Photo.Source is Bitmap bmp)
-                using (var ms = new System.IO.MemoryStream()) { bmp.Save(ms, PngBitmapEncoderOptions.Default); photo = ms.ToArray(); }
+                using (var ms = new MemoryStream()) { bmp.Save(ms, PngBitmapEncoderOptions.Default); photo = ms.ToArray(); }
             await new Views.PrintSheetWindow(IdSheetPdf.Build(mrz, photo, Loc.T("Sheet_Footer", VersionInfo.Label))).ShowDialog(this);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _log.Error(ex, "OnPrintSheet failed");
             _data.Note(Loc.T("Main_PrintError", ex.Message));
@@ -574,7 +574,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void OnSavePhoto(object? sender, System.EventArgs e)
+    private async void OnSavePhoto(object? sender, EventArgs e)
     {
         try
         {
@@ -589,7 +589,7 @@ public partial class MainWindow : Window
             // Writes the bytes from the card unchanged, whatever file name is picked.
             await s.WriteAsync(_data.Photo);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _log.Error(ex, "OnSavePhoto failed");
             _data.Note(Loc.T("Main_PhotoSaveError", ex.Message));
@@ -599,7 +599,7 @@ public partial class MainWindow : Window
 
     private string CertsText()
     {
-        return string.Join(System.Environment.NewLine,
+        return string.Join(Environment.NewLine,
             _data.Certificates.Select(c =>
             {
                 // Uses the CN value of the subject when there is one, otherwise the label, so an
@@ -615,7 +615,7 @@ public partial class MainWindow : Window
 
     private void RefreshLog()
     {
-        LogBox.Text = string.Join(System.Environment.NewLine, _data.Log);
+        LogBox.Text = string.Join(Environment.NewLine, _data.Log);
     }
 
 
@@ -628,7 +628,7 @@ public partial class MainWindow : Window
             RefreshUpdateButton();
             await InstallUpdateAsync();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _log.Error(ex, "OnUpdateFoundFromAbout failed");
             _data.Note(ex.Message);
@@ -636,7 +636,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task CheckForUpdateAsync()
+    private async Task CheckForUpdateAsync()
     {
         UpdateInfo? u = await Updater.CheckAsync(VersionInfo.Build);
         // A periodic check that finds the same build already shown returns here, so the toast is
@@ -661,7 +661,7 @@ public partial class MainWindow : Window
         ToolTip.SetTip(BtnUpdate, Loc.T("Main_UpdateTip", _update.Build));
     }
 
-    private async System.Threading.Tasks.Task InstallUpdateAsync()
+    private async Task InstallUpdateAsync()
     {
         var exe = Environment.ProcessPath;
         if (exe is null) return;
@@ -688,7 +688,7 @@ public partial class MainWindow : Window
         }
 
         BtnUpdate.IsEnabled = false;
-        var progress = new System.Progress<double>(v =>
+        var progress = new Progress<double>(v =>
             BtnUpdate.Content = Loc.T("Main_Updating", (int)(v * 100)));
 
         try
@@ -706,7 +706,7 @@ public partial class MainWindow : Window
             if (Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime lt)
                 lt.Shutdown(0);         // force-exit (nu rămâne în idle)
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             _log.Error(ex, "InstallUpdateAsync failed");
             _data.Note(Loc.T("Main_UpdateFailed", ex.Message));
@@ -718,7 +718,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task ShowWhatsNewAsync()
+    private async Task ShowWhatsNewAsync()
     {
         if (_update is null) return;
         bool install = await new Views.WhatsNewWindow(_update, _notes).ShowDialog<bool>(this);

@@ -8,14 +8,14 @@ public static class PdfRenderer
     public static int PageCount(string path)
     {
         // Import mode opens read-only page access, enough for counting.
-        using var doc = PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         return doc.PageCount;
     }
 
     /// <summary>Page size in PDF points.</summary>
     public static (double W, double H) PageSizePoints(string path, int page)
     {
-        using var doc = PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
+        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         // page is zero-based; out-of-range throws.
         var p = doc.Pages[page];
         return (p.Width.Point, p.Height.Point);

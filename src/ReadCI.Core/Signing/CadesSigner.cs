@@ -89,7 +89,7 @@ public static class CadesSigner
 /// <see cref="CmsSigner"/> asks the key to sign a digest, and this object forwards
 /// exactly what it was handed to the card's <see cref="IHashSigner"/>.
 /// </summary>
-public sealed class CardEcdsa : System.Security.Cryptography.ECDsa
+public sealed class CardEcdsa : ECDsa
 {
     private readonly IHashSigner _signer;
     private readonly ECParameters _public;

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI;
+using ReadCI.Core.Localization;
 using Serilog;
 
 namespace ReadCI.Core.Signing;
@@ -47,7 +48,7 @@ public sealed class CardSession : IDisposable, IHashSigner
         var module = modulePath ?? PlatformPaths.IdPlugModule();
         if (module == null || !File.Exists(module))
         {
-            throw new CardException(ReadCI.Core.Localization.Loc.T("Core_NoMiddleware"), true);
+            throw new CardException(Loc.T("Core_NoMiddleware"), true);
         }
 
         IPkcs11Library lib;
@@ -58,7 +59,7 @@ public sealed class CardSession : IDisposable, IHashSigner
         catch (Exception ex)
         {
             Log.ForContext<CardSession>().Error(ex, "Cannot load PKCS#11 module {Module}", module);
-            throw new CardException(ReadCI.Core.Localization.Loc.T("Core_ModuleLoad", ex.Message), true);
+            throw new CardException(Loc.T("Core_ModuleLoad", ex.Message), true);
         }
 
         // The CAN is handed to the module after it is loaded and before any slot is listed, so
@@ -69,7 +70,7 @@ public sealed class CardSession : IDisposable, IHashSigner
             var slots = lib.GetSlotList(SlotsType.WithTokenPresent);
             if (slots.Count == 0)
             {
-                throw new CardException(ReadCI.Core.Localization.Loc.T("Core_NoCard"), true);
+                throw new CardException(Loc.T("Core_NoCard"), true);
             }
 
             foreach (var slot in slots)
@@ -119,7 +120,7 @@ public sealed class CardSession : IDisposable, IHashSigner
 
             // No slot had a certificate labelled SignatureCertLabel; the catch below frees the
             // library for this and every other failure.
-            throw new CardException(ReadCI.Core.Localization.Loc.T("Core_NoSignCert"), true);
+            throw new CardException(Loc.T("Core_NoSignCert"), true);
         }
         catch
         {
@@ -140,10 +141,10 @@ public sealed class CardSession : IDisposable, IHashSigner
         {
             throw new CardException(ex.RV switch
             {
-                CKR.CKR_PIN_INCORRECT => ReadCI.Core.Localization.Loc.T("Core_PinWrong"),
-                CKR.CKR_PIN_LOCKED => ReadCI.Core.Localization.Loc.T("Core_PinLocked"),
-                CKR.CKR_PIN_LEN_RANGE => ReadCI.Core.Localization.Loc.T("Core_PinLen"),
-                _ => ReadCI.Core.Localization.Loc.T("Core_LoginFailed", ex.RV),
+                CKR.CKR_PIN_INCORRECT => Loc.T("Core_PinWrong"),
+                CKR.CKR_PIN_LOCKED => Loc.T("Core_PinLocked"),
+                CKR.CKR_PIN_LEN_RANGE => Loc.T("Core_PinLen"),
+                _ => Loc.T("Core_LoginFailed", ex.RV),
             }, true);
         }
 
@@ -153,7 +154,7 @@ public sealed class CardSession : IDisposable, IHashSigner
         {
             Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
             Factories.ObjectAttributeFactory.Create(CKA.CKA_ID, _keyId),
-        }).FirstOrDefault() ?? throw new CardException(ReadCI.Core.Localization.Loc.T("Core_NoPrivateKey"), true);
+        }).FirstOrDefault() ?? throw new CardException(Loc.T("Core_NoPrivateKey"), true);
     }
 
     public ECDsa CreateKey() => new CardEcdsa(this, SigningCertificate);
@@ -166,7 +167,7 @@ public sealed class CardSession : IDisposable, IHashSigner
     {
         if (_privateKey == null)
         {
-            throw new CardException(ReadCI.Core.Localization.Loc.T("Core_NotLoggedIn"), true);
+            throw new CardException(Loc.T("Core_NotLoggedIn"), true);
         }
 
         try
@@ -178,7 +179,7 @@ public sealed class CardSession : IDisposable, IHashSigner
                                              or CKR.CKR_SESSION_CLOSED or CKR.CKR_SESSION_HANDLE_INVALID)
         {
             // The card is gone: every following document would fail the same way.
-            throw new CardException(ReadCI.Core.Localization.Loc.T("Core_CardRemoved"), true);
+            throw new CardException(Loc.T("Core_CardRemoved"), true);
         }
     }
 

@@ -105,11 +105,11 @@ public static class SignatureVerifier
         var issuer = cert?.GetNameInfo(X509NameType.SimpleName, true) ?? "?";
         // The typed Pkcs9SigningTime is tried first, then the signing-time OID is decoded by hand.
         // The result is null when neither is present.
-        var time = si.SignedAttributes.OfType<System.Security.Cryptography.CryptographicAttributeObject>()
-                       .SelectMany(a => a.Values.Cast<System.Security.Cryptography.AsnEncodedData>())
+        var time = si.SignedAttributes.OfType<CryptographicAttributeObject>()
+                       .SelectMany(a => a.Values.Cast<AsnEncodedData>())
                        .OfType<System.Security.Cryptography.Pkcs.Pkcs9SigningTime>()
                        .Select(t => (DateTime?)t.SigningTime.ToLocalTime()).FirstOrDefault()
-                   ?? si.SignedAttributes.Cast<System.Security.Cryptography.CryptographicAttributeObject>()
+                   ?? si.SignedAttributes.Cast<CryptographicAttributeObject>()
                        .Where(a => a.Oid.Value == "1.2.840.113549.1.9.5")
                        .Select(a => (DateTime?)new System.Security.Cryptography.Pkcs.Pkcs9SigningTime(a.Values[0].RawData).SigningTime.ToLocalTime())
                        .FirstOrDefault();

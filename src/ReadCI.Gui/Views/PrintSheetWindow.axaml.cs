@@ -32,7 +32,7 @@ public partial class PrintSheetWindow : Window
 
         if (pdf.Length > 0)
         {
-            using var ms = new System.IO.MemoryStream(IdSheetPdf.RenderPng(pdf, 1100));
+            using var ms = new MemoryStream(IdSheetPdf.RenderPng(pdf, 1100));
             Preview.Source = new Bitmap(ms);
         }
 

@@ -79,7 +79,7 @@ public partial class SignView : UserControl
         {
             foreach (var item in e.DataTransfer.TryGetFiles() ?? [])
                 AddFile(item.Path.LocalPath);
-        }, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble);
+        }, RoutingStrategies.Direct | RoutingStrategies.Bubble);
     }
 
     private static bool IsPdf(string f) =>

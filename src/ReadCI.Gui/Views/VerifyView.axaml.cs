@@ -93,7 +93,7 @@ public partial class VerifyView : UserControl
             panel.Add(new TextBlock
             {
                 Foreground = Brushes.Gray,
-                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                TextWrapping = TextWrapping.Wrap,
                 Text = Loc.T("Verify_ChainHint")
             });
         // The whole list is replaced each run, so cards from a previous file never remain.
@@ -118,7 +118,7 @@ public partial class VerifyView : UserControl
         panel.Children.Add(new TextBlock
         {
             Text = word,
-            FontWeight = Avalonia.Media.FontWeight.Bold,
+            FontWeight = FontWeight.Bold,
             Foreground = Brush.Parse(color)
         });
         panel.Children.Add(new TextBlock { Text = Loc.T("Verify_Signer", r.Signer) });
@@ -127,7 +127,7 @@ public partial class VerifyView : UserControl
         if (r.SigningTime is { } t)
             panel.Children.Add(new TextBlock { Text = Loc.T("Verify_SignedAt", t.ToString("dd.MM.yyyy HH:mm")) });
         if (r.Error != null)
-            panel.Children.Add(new TextBlock { Text = r.Error, Foreground = Brushes.Gray, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+            panel.Children.Add(new TextBlock { Text = r.Error, Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap });
 
         // Leva pruga u boji ishoda.
         return new Border
