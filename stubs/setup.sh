@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Brings up what stands in for ReadCI's hosts (shared/STANDINS.md); idempotent, run as root by
+# Brings up what stands in for ReadCI's hosts; idempotent, run as root by
 # .ci/run and before a manual start:
 # - the Debian packages: Xvfb for a machine without a display, SoftHSM2 and p11tool for the MAI
 #   middleware, CUPS with a PDF queue for the printer, python3 for the card stand-in;

@@ -11,7 +11,7 @@ using static ReadCI.Tests.TestEnv;
 
 namespace ReadCI.Tests;
 
-/// <summary>Jobs 3 (card status), 4 (read public data) and 6 (save photo) through the card stand-in.</summary>
+/// <summary>Card status, reading the public data and saving the photo, through the card stand-in.</summary>
 public class CardReaderTests
 {
     static readonly NativeCardReader Reader = new("npa-tool", "opensc-tool");

@@ -11,7 +11,7 @@ using static ReadCI.Tests.TestEnv;
 
 namespace ReadCI.Tests;
 
-/// <summary>Job 7 (print sheet) through CUPS and its PDF queue.</summary>
+/// <summary>The identity sheet printed through CUPS and its PDF queue.</summary>
 public class PrintTests
 {
     static byte[] Sheet(string footer = "Generat de ReadCI")

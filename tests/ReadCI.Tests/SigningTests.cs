@@ -22,7 +22,7 @@ using static ReadCI.Tests.TestEnv;
 namespace ReadCI.Tests;
 
 /// <summary>
-/// Jobs 5 (certificates and PIN), 8 (sign) and 9 (verify) against the SoftHSM2 stand-in of the
+/// Certificates and the PIN check, signing and verifying against the SoftHSM2 stand-in of the
 /// MAI middleware, and the rules of the signers and the verifier.
 /// </summary>
 public class SigningTests

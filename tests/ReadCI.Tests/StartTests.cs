@@ -11,7 +11,7 @@ using static ReadCI.Tests.TestEnv;
 
 namespace ReadCI.Tests;
 
-/// <summary>Job 1 (start) and job 2 (language), and the rules they rest on.</summary>
+/// <summary>The start and the language switch, and the rules they rest on.</summary>
 public class StartTests
 {
     [AvaloniaFact]

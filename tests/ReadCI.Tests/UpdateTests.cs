@@ -14,7 +14,7 @@ using static ReadCI.Tests.TestEnv;
 
 namespace ReadCI.Tests;
 
-/// <summary>Jobs 10 (About, CHECK FOR UPDATES) and 11 (update) against a local update server.</summary>
+/// <summary>About's CHECK FOR UPDATES and the update itself, against a local update server.</summary>
 public class UpdateTests
 {
     static readonly RSA PublisherKey = RSA.Create(2048);
