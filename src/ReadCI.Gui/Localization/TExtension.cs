@@ -7,7 +7,7 @@ using ReadCI.Core.Localization;
 
 namespace ReadCI.Gui.Localization
 {
-  // XAML translation markup: Text="{loc:T Adv_Source}". Binds Loc.Language,
+  // XAML translation markup: Text="{loc:T Main_Subtitle}". Binds Loc.Language,
   // so the view re-renders the translation whenever the language changes.
   public sealed class TExtension : MarkupExtension
   {
