@@ -287,13 +287,13 @@ public partial class MainWindow : Window
         var (key, dot, info) = s switch
         {
             { Device: NativeCardReader.DeviceState.ClaimedByOther }
-                => ("Main_DeviceNotResponding", "#EF4444", (string?)"Main_DeviceNotRespondingInfo"),
+                => ("Main_DeviceNotResponding", "#EF4444", "Main_DeviceNotRespondingInfo"),
             { Device: NativeCardReader.DeviceState.NoDevice }
-                => ("Main_NoDevice", "#EF4444", (string?)"Main_NoDeviceInfo"),
+                => ("Main_NoDevice", "#EF4444", "Main_NoDeviceInfo"),
             { Cei: NativeCardReader.CeiState.Blocked }
-                => ("Main_CeiBlocked", "#F59E0B", (string?)"Main_CeiBlockedInfo"),
+                => ("Main_CeiBlocked", "#F59E0B", "Main_CeiBlockedInfo"),
             { Cei: NativeCardReader.CeiState.NoCei }
-                => ("Main_NoCei", "#F59E0B", (string?)"Main_NoCeiInfo"),
+                => ("Main_NoCei", "#F59E0B", "Main_NoCeiInfo"),
             { Contactless: true } => ("Main_CeiContactless", "#22C55E", null),
             _ => ("Main_CeiContact", "#22C55E", null)   // contact
         };
